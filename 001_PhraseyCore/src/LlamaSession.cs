@@ -24,7 +24,9 @@ public sealed class LlamaSession(string executable, Action<Process> attach) : ID
         Stop();
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start(); var port = ((IPEndPoint)listener.LocalEndpoint).Port; listener.Stop();
-        var start = new ProcessStartInfo(executable) { UseShellExecute = false, CreateNoWindow = true, ArgumentList = { "-m", model, "--host", "127.0.0.1", "--port", port.ToString() } };
+        // The context is set rather than taken from the model, whose own is far larger than the
+        // engine's longest request (a 4096-token answer and its prompt) and than a PC's memory.
+        var start = new ProcessStartInfo(executable) { UseShellExecute = false, CreateNoWindow = true, ArgumentList = { "-m", model, "-c", "8192", "--host", "127.0.0.1", "--port", port.ToString() } };
         try { process = Process.Start(start) ?? throw new Win32Exception(); }
         catch (Win32Exception) { throw new IOException("Не удалось запустить переводчик: не найден llama-server в папке Runtime."); }
         attach(process);

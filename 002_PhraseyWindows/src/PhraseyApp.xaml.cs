@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media;
 using Phrasey.Core;
 
 namespace Phrasey.Windows;
@@ -84,4 +85,22 @@ internal sealed class VocabularyWindow:Window
   // A later delete replaces the banner content, so only the most recent removal can be undone.
   undo.Child=row;undo.Visibility=Visibility.Visible;
  }
+}
+// ══ UI factory ════════════════════════════════════════════════════════
+internal static class UiFactory
+{
+ internal static readonly Brush Cream=Make("#FBF6EC"),Selected=Make("#EFE3CC"),Muted=Make("#6B6358"),Line=Make("#E4DACB"),Canvas=Make("#FFFDF8"),Warning=Make("#B3261E"),Green=Make("#2E7D4F"),Surface=Make("#FFFFFF");
+ private static Brush Make(string color){SolidColorBrush brush=new((Color)ColorConverter.ConvertFromString(color));brush.Freeze();return brush;}
+ // The shared templates are merged into the application's resources, where windows find them.
+ internal static void Initialize()=>Application.Current.Resources.MergedDictionaries.Add(new ResourceDictionary{Source=new Uri("/Phrasey;component/src/PhraseyApp.xaml",UriKind.Relative)});
+ internal static void Configure(Window window,string title,double width){window.Title=title;window.Width=width;window.Background=Canvas;window.FontFamily=new FontFamily("Segoe UI");window.WindowStartupLocation=WindowStartupLocation.CenterScreen;window.UseLayoutRounding=true;}
+ internal static TextBlock Text(string value,double size,Brush brush=null,bool semibold=false){TextBlock block=new(){Text=value,FontSize=size,TextWrapping=TextWrapping.Wrap,FontWeight=semibold?FontWeights.SemiBold:FontWeights.Normal};if(brush!=null)block.Foreground=brush;return block;}
+ internal static Button Icon(string pathData,string name,Action action){Button button=new(){Content=new System.Windows.Shapes.Path{Data=Geometry.Parse(pathData),Stroke=Muted,StrokeThickness=1.6,Width=18,Height=20},Width=34,Height=34,Background=Brushes.Transparent,BorderThickness=new(0),ToolTip=name,Cursor=Cursors.Hand};AutomationProperties.SetName(button,name);button.Click+=(_,_)=>action();return button;}
+ internal static Button Button(string text,Action action,bool primary){Button button=new(){Content=text,FontSize=14,Padding=new(16,7,16,7),Background=primary?Green:Surface,Foreground=primary?Brushes.White:Brushes.Black,BorderBrush=primary?Green:Line,Cursor=Cursors.Hand};button.Click+=(_,_)=>action();return button;}
+ internal static Button QuietButton(string text,Action action){Button button=Button(text,action,false);button.Background=Brushes.Transparent;button.BorderThickness=new(0);button.Foreground=Green;button.Padding=new(8,6,8,6);return button;}
+ internal static Border Group(UIElement child,double padding)=>new(){Child=child,Padding=new(padding),Background=Cream,BorderBrush=Line,BorderThickness=new(1),CornerRadius=new(8)};
+ // There is no art yet: the mascot is a blank placeholder that keeps its place in the layout.
+ internal static Image Mascot(double size)=>new(){Width=size,Height=size};
+ internal static Border Divider(double margin)=>new(){Height=1,Background=Line,Margin=new(0,margin,0,margin)};
+ internal static void Error(Window owner,string message){if(owner is{IsVisible:true})MessageBox.Show(owner,message,"Phrasey",MessageBoxButton.OK,MessageBoxImage.Warning);else MessageBox.Show(message,"Phrasey",MessageBoxButton.OK,MessageBoxImage.Warning);}
 }

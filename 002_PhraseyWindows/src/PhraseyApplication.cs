@@ -73,7 +73,7 @@ internal sealed class PhraseyApplication : Application
                 // that read fails, it falls back to off.
                 Preferences desired = Preferences with { };
                 bool enabled = await StartupIntegration.ReadEnabledAsync();
-                desired.LaunchAtLogin = enabled;
+                desired = desired with { LaunchAtLogin = enabled };
                 Preferences = desired;
             }
             catch
