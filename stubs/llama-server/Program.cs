@@ -2,7 +2,6 @@
 // /v1/chat/completions on loopback and computes each reply from the request, telling Phrasey's
 // requests apart by the opening words of their system prompt.
 using System.Net;
-using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
