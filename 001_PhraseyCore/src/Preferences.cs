@@ -169,10 +169,11 @@ public sealed class TranslationEngine : IDisposable
             Math.Min(4096, Math.Max(128, Encoding.UTF8.GetByteCount(text) * 2)),
             cancellation);
         // The explanation step is skipped when the validated correction equals the trimmed input,
-        // which saves a second model call and a localization call.
+        // which saves a second model call; the fixed note is localized unless it is Russian.
         var corrected = Correction.Validate(text, output);
         var explanation = text.Trim() == corrected
-            ? "Изменений не предложено."
+            ? native == "ru" ? "Изменений не предложено."
+                : await Localize("No changes suggested.", native, cancellation)
             : await Localize(await Generate("Explain the grammatical corrections between " +
                     "original and corrected in plain English, in at most 35 words. Mention only " +
                     "changes actually present; do not invent rules or changes. Output only the " +

@@ -289,6 +289,9 @@ internal sealed class SelectionService
             // Without a known offset the paste cannot be verified. false means the text was pasted
             // but not confirmed.
             if (before?.Value == null || before.Start == null) return false;
+            // A capture still pending from the re-read started before the paste and would read the
+            // old value, so it leaves the paste unconfirmed instead of serving the check.
+            if (pendingAutomation?.IsCompleted == false) return false;
             var after = (await AutomationAsync(cancellation))?.Value;
             // The expected value is the old value with the selected span swapped out. For example,
             // value "abcde" with start 2, selection "cd" and replacement "XY" gives "abXYe".

@@ -53,6 +53,7 @@ public sealed class EngineTests : IDisposable
         var unchanged = await engine.ProofreadAsync("All good.", "ru", default);
         Assert.False(unchanged.HasChanges);
         Assert.Equal("Изменений не предложено.", unchanged.Explanation);
+        Assert.Equal("[German] No changes suggested.", (await engine.ProofreadAsync("All good.", "de", default)).Explanation);
     }
 
     [Fact]
