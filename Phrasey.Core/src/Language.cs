@@ -1,5 +1,3 @@
-using System.Runtime.CompilerServices;
-
 namespace Phrasey.Core;
 
 public sealed record Language(string Code, string Name, string EnglishName)

@@ -36,7 +36,7 @@ internal sealed class PhraseyApplication : Application
     internal Preparation Preparation { get; private set; } = new("loading", 0, 0, null);
     internal bool Quitting { get; private set; }
     internal VocabularyStore? Vocabulary { get; private set; }
-    private System.Threading.RegisteredWaitHandle? instanceWait;
+    private RegisteredWaitHandle? instanceWait;
 
     [STAThread]
     public static void Main()
@@ -71,10 +71,7 @@ internal sealed class PhraseyApplication : Application
             {
                 // The login setting is read from the system rather than trusted from the file; if
                 // that read fails, it falls back to off.
-                Preferences desired = Preferences with { };
-                bool enabled = await StartupIntegration.ReadEnabledAsync();
-                desired = desired with { LaunchAtLogin = enabled };
-                Preferences = desired;
+                Preferences = Preferences with { LaunchAtLogin = await StartupIntegration.ReadEnabledAsync() };
             }
             catch
             {
