@@ -21,18 +21,18 @@ sealed class PopupWindow : Window
     readonly TextBlock notice = UiFactory.Text("", 12.0, UiFactory.Muted);
     readonly StackPanel extra = new StackPanel();
     readonly StackPanel actions = new StackPanel();
-    readonly System.Windows.Controls.ProgressBar loading = new System.Windows.Controls.ProgressBar
+    readonly ProgressBar loading = new ProgressBar
     {
         Height = 3,
         IsIndeterminate = true,
         Margin = new Thickness(0,16,0,12)
     };
     readonly Button save;
-    readonly System.Action dismiss;
+    readonly Action dismiss;
     Native.Point anchor;
-    internal System.Action CopyRequested, SaveRequested, MeaningRequested, ExamplesRequested;
+    internal Action CopyRequested, SaveRequested, MeaningRequested, ExamplesRequested;
 
-    internal PopupWindow(System.Action dismiss)
+    internal PopupWindow(Action dismiss)
     {
         this.dismiss = dismiss;
         UiFactory.Configure(this, "Phrasey — перевод", 376);
@@ -48,7 +48,7 @@ sealed class PopupWindow : Window
         Background = System.Windows.Media.Brushes.Transparent;
         // Caps height to the work area minus a 40-pixel margin, but never below 220, so very small
         // screens still get a usable popup.
-        MaxHeight = System.Math.Max(220.0, SystemParameters.WorkArea.Height - 40.0);
+        MaxHeight = Math.Max(220.0, SystemParameters.WorkArea.Height - 40.0);
 
         Content = new Border
         {
@@ -62,7 +62,7 @@ sealed class PopupWindow : Window
         };
 
         var top = new DockPanel { LastChildFill = true, Margin = new Thickness(0,0,0,14) };
-        var toolbar = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+        var toolbar = new StackPanel { Orientation = Orientation.Horizontal };
         DockPanel.SetDock(toolbar, Dock.Right);
         toolbar.Children.Add(UiFactory.Icon("M6,5 L15,5 L15,18 L6,18 Z M3,14 L3,2 L12,2 L12,5", "Скопировать перевод",
             () => CopyRequested?.Invoke()));
@@ -72,9 +72,9 @@ sealed class PopupWindow : Window
         top.Children.Add(toolbar);
         // Toolbar buttons must not take keyboard focus, or a click would pull focus away from the
         // user's app.
-        foreach (System.Windows.Controls.Button b in toolbar.Children) b.Focusable = false;
+        foreach (Button b in toolbar.Children) b.Focusable = false;
 
-        var brand = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal,
+        var brand = new StackPanel { Orientation = Orientation.Horizontal,
             VerticalAlignment = VerticalAlignment.Center };
         brand.Children.Add(UiFactory.Mascot(27));
         var mark = UiFactory.Text("PHRASEY", 12.0, UiFactory.Muted, semibold: true);
@@ -175,7 +175,7 @@ sealed class PopupWindow : Window
         }
     }
 
-    internal void ShowCorrection(Correction correction, System.Action apply)
+    internal void ShowCorrection(Correction correction, Action apply)
     {
         result.Text = correction.Corrected;
         loading.Visibility = Visibility.Collapsed;
@@ -186,7 +186,7 @@ sealed class PopupWindow : Window
             actions.Children.Add(QuietButton("Применить исправление", apply, primary: true));
     }
 
-    static Button QuietButton(string text, System.Action action, bool primary = false)
+    static Button QuietButton(string text, Action action, bool primary = false)
     {
         var button = primary ? UiFactory.Button(text, action, true) : UiFactory.QuietButton(text, action);
         button.HorizontalContentAlignment = HorizontalAlignment.Left;
@@ -207,7 +207,7 @@ sealed class PopupWindow : Window
         notice.Text = value;
     }
 
-    internal void ShowFailure(string message, System.Action retry = null)
+    internal void ShowFailure(string message, Action retry = null)
     {
         loading.Visibility = Visibility.Collapsed;
         notice.Text = message;
@@ -221,7 +221,7 @@ sealed class PopupWindow : Window
         extra.Children.Clear();
         extra.Children.Add(UiFactory.Divider(16.0));
         extra.Children.Add(UiFactory.Text(message, 13.0, UiFactory.Muted));
-        extra.Children.Add(new System.Windows.Controls.ProgressBar
+        extra.Children.Add(new ProgressBar
         {
             Height = 3,
             IsIndeterminate = true,
@@ -251,7 +251,7 @@ sealed class PopupWindow : Window
         extra.Children.Add(QuietButton("Скрыть примеры", () => extra.Children.Clear()));
     }
 
-    internal void ExtraFailure(string message, System.Action retry)
+    internal void ExtraFailure(string message, Action retry)
     {
         extra.Children.Clear();
         extra.Children.Add(UiFactory.Divider(16.0));
