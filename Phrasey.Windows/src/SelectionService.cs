@@ -264,14 +264,14 @@ internal sealed class SelectionService
         var fresh = await ReadOwnedAsync(original.Window, cancellation);
         if (fresh.Text != original.Text || fresh.Focus != original.Focus ||
             fresh.Process != original.Process) throw Changed();
-        var before = original.Automation; var range = fresh.Automation;
+        var before = original.Automation; var current = fresh.Automation;
         // Positional checks run only when both captures have the value. Missing UIA data never
         // causes a rejection on its own.
-        if (before != null && range != null && (before.RuntimeId != range.RuntimeId ||
-            (before.Start.HasValue && range.Start.HasValue &&
-             before.Start != range.Start) || (before.Value != null && range.Value != null &&
-             before.Value != range.Value))) throw Changed();
-        if (range?.ReadOnly == true)
+        if (before != null && current != null && (before.RuntimeId != current.RuntimeId ||
+            (before.Start.HasValue && current.Start.HasValue &&
+             before.Start != current.Start) || (before.Value != null && current.Value != null &&
+             before.Value != current.Value))) throw Changed();
+        if (current?.ReadOnly == true)
             throw new IOException("В этом месте текст нельзя заменить. Перевод можно скопировать.");
         var previous = SnapshotClipboard();
         uint? owned = null;
