@@ -15,15 +15,15 @@ public sealed record Correction(string Original, string Corrected, string Explan
             try
             {
                 var values = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(corrected);
-                if (values?.Count != 1 || !values.TryGetValue("text", out var text)) throw new System.IO.InvalidDataException();
+                if (values?.Count != 1 || !values.TryGetValue("text", out var text)) throw new InvalidDataException();
                 corrected = text.Trim();
             }
-            catch { throw new System.IO.InvalidDataException("Не удалось безопасно подготовить исправление. Попробуй проверить фрагмент покороче."); }
+            catch { throw new InvalidDataException("Не удалось безопасно подготовить исправление. Попробуй проверить фрагмент покороче."); }
         }
         // Digit groups joined by . , : / or - count as one number, so "3.5" must survive unchanged
         // and in order.
         static string[] Numbers(string text) => [.. System.Text.RegularExpressions.Regex.Matches(text, @"\p{N}+(?:[.,:/-]\p{N}+)*").Select(m => m.Value)];
-        if (string.IsNullOrWhiteSpace(corrected) || corrected.StartsWith("```") || corrected.StartsWith('[') || !Numbers(original).SequenceEqual(Numbers(corrected))) throw new System.IO.InvalidDataException("Не удалось безопасно подготовить исправление. Попробуй проверить фрагмент покороче.");
+        if (string.IsNullOrWhiteSpace(corrected) || corrected.StartsWith("```") || corrected.StartsWith('[') || !Numbers(original).SequenceEqual(Numbers(corrected))) throw new InvalidDataException("Не удалось безопасно подготовить исправление. Попробуй проверить фрагмент покороче.");
         return corrected;
     }
 }
